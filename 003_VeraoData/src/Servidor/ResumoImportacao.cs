@@ -1,6 +1,6 @@
 namespace Verao.Data.Servidor;
 
-public readonly record struct ResumoImportacao(
+public record struct ResumoImportacao(
     int Contatos,
     int Membros,
     int Projetos,
