@@ -266,7 +266,7 @@ public class DadosTestes
             INSERT INTO projeto (nome, codigo, cliente, contato_id, criado_em) VALUES ('Residência', 'RVN', 'Família Teixeira', 1, '2026-01-01');
             INSERT INTO tarefa (titulo, projeto_id, membro_id, coluna_id, criada_em) VALUES ('Levantamento', 1, 1, 1, '2026-01-01');
             INSERT INTO tarefa (titulo, projeto_id, membro_id, coluna_id, criada_em, depende_de, folga_dias) VALUES ('Estudo', 1, 1, 2, '2026-01-01', 1, 2);
-            INSERT INTO checklist_item (tarefa_id, texto, feito) VALUES (2, 'Recuos', 1), (2, 'Fluxos', 0);
+            INSERT INTO checklist_item (tarefa_id, texto, feito, ordem) VALUES (2, 'Recuos', 1, 0), (2, 'Fluxos', 0, 1);
             """);
         try
         {
