@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.Threading.Tasks;
 using Avalonia.Markup.Xaml;
@@ -7,7 +8,6 @@ using Verao.App.Tema;
 using Verao.App.ViewModels;
 using Verao.App.Views;
 using Verao.Data.Servidor;
-using Verao.Data.Servidor.Espelho;
 
 namespace Verao.App;
 
@@ -88,7 +88,7 @@ public class App : Application
         if (_abertura is null || desktop.MainWindow is not null) return; // já aberto: trocar de conta não abre de novo
 
         await _abertura.PrepararEscritorioAsync();
-        var modelo = new MainViewModel(_abertura.Repositorio, _abertura.Sessao, reiniciar: () => Reiniciar(desktop));
+        var modelo = new MainViewModel(_abertura.Repositorio, _abertura.Sessao, aoSair: () => Reiniciar(desktop));
         var janela = new MainWindow { DataContext = modelo };
 
         // O ciclo do espelho corre num segundo plano; o recado volta pelo despachador para não mexer na tela fora de hora.

@@ -257,6 +257,33 @@ public partial class ConfiguracoesViewModel : ViewModelBase
         }
     }
 
+    /// <summary>O e-mail de quem vai ser convidado e o código que o convite gerou.</summary>
+    [ObservableProperty]
+    private string _emailConvite = "";
+
+    [ObservableProperty]
+    private string _codigoConvite = "";
+
+    /// <summary>Gera o código de convite para o e-mail; quem o recebe entra no escritório pela tela de entrada.</summary>
+    public async Task ConvidarAsync()
+    {
+        if (_sessao is null)
+        {
+            return;
+        }
+
+        Recado = "";
+        CodigoConvite = "";
+        try
+        {
+            CodigoConvite = await _sessao.CriarConviteAsync(EmailConvite.Trim()) ?? "";
+        }
+        catch (Exception erro)
+        {
+            Recado = Recadinho(erro);
+        }
+    }
+
     public void Sair()
     {
         _sessao?.Sair();

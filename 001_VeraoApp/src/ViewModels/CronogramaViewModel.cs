@@ -133,6 +133,60 @@ public partial class CronogramaViewModel : GanttViewModel
 
     partial void OnProjetoFiltradoChanged(Projeto? value) => Carregar();
 
+    /// <summary>As barras do projeto filtrado que caem na janela do período.</summary>
+    public override void Carregar()
+    {
+        Barras.Clear(); Ligacoes.Clear(); Dias.Clear(); Semanas.Clear();
+        Total = 0; Atrasadas = 0; PeriodoTexto = ""; LarguraTotal = 0; AlturaTotal = 0;
+        if (ProjetoFiltrado is not { } projeto) return;
+
+        var hoje = DateOnly.FromDateTime(DateTime.Today);
+        var calendario = _repo.CarregarCalendario();
+        var linhas = _repo.ListarCronograma();
+        var calculo = Cronograma.Calcular(linhas.Select(l => l.Tarefa), calendario, hoje);
+        var doProjeto = linhas.Where(l => l.Tarefa.ProjetoId == projeto.Id).ToList();
+        Atrasadas = doProjeto.Count(l => calculo[l.Tarefa.Id].Atrasada);
+
+        var cultura = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+        var segunda = _janela.AddDays(-(((int)_janela.DayOfWeek + 6) % 7));
+        var primeiroDoMes = new DateOnly(_janela.Year, _janela.Month, 1);
+        var (inicio, fim, texto, largura) = Periodo switch
+        {
+            PeriodoVisivel.Semana => (segunda, segunda.AddDays(6),
+                $"{segunda.ToString("d 'de' MMM", cultura)} a {segunda.AddDays(6).ToString("d 'de' MMM 'de' yyyy", cultura)}", 96d),
+            PeriodoVisivel.Ano => (new DateOnly(_janela.Year, 1, 1), new DateOnly(_janela.Year, 12, 31), _janela.Year.ToString(), 8d),
+            PeriodoVisivel.Projeto when doProjeto.Count > 0 =>
+                (doProjeto.Min(l => calculo[l.Tarefa.Id].Inicio), doProjeto.Max(l => calculo[l.Tarefa.Id].Fim), "", 28d),
+            PeriodoVisivel.Projeto => (hoje, hoje, "", 28d),
+            _ => (primeiroDoMes, primeiroDoMes.AddMonths(1).AddDays(-1), primeiroDoMes.ToString("MMMM 'de' yyyy", cultura), 36d),
+        };
+        if (Periodo == PeriodoVisivel.Projeto)
+            texto = $"{inicio.ToString("dd/MM/yyyy", cultura)} a {fim.ToString("dd/MM/yyyy", cultura)}";
+        PeriodoTexto = $"{projeto.Nome} · {texto}";
+        LarguraDia = largura;
+
+        var visiveis = doProjeto.Where(l => calculo[l.Tarefa.Id].Fim >= inicio && calculo[l.Tarefa.Id].Inicio <= fim).ToList();
+        MontarRegua(inicio, fim, calendario, hoje, visiveis.Count);
+        var membros = _repo.ListarMembros(true).ToDictionary(m => m.Id, m => m.Iniciais);
+        for (int i = 0; i < visiveis.Count; i++)
+        {
+            var (t, b) = (visiveis[i].Tarefa, calculo[visiveis[i].Tarefa.Id]);
+            Barras.Add(new BarraViewModel
+            {
+                Id = t.Id, Titulo = t.Titulo, ProjetoCodigo = projeto.Codigo,
+                Responsavel = t.MembroId is { } m && membros.TryGetValue(m, out var iniciais) ? iniciais : "",
+                Inicio = b.Inicio, Fim = b.Fim, DiasUteis = calendario.ContarDiasUteis(b.Inicio, b.Fim),
+                X = (b.Inicio.DayNumber - inicio.DayNumber) * LarguraDia, Largura = b.DiasCorridos * LarguraDia,
+                LarguraDoGrafico = LarguraTotal, Y = i * AlturaLinha,
+                Concluida = t.ConcluidaEm is not null, Atrasada = b.Atrasada, Progresso = visiveis[i].Progresso,
+                ChecklistTotal = visiveis[i].ChecklistTotal, ChecklistFeitos = visiveis[i].ChecklistFeitos,
+            });
+        }
+        Total = visiveis.Count;
+        var anteriorDe = doProjeto.ToDictionary(l => l.Tarefa.Id, l => l.Tarefa.DependeDe);
+        LigarBarras(id => anteriorDe.GetValueOrDefault(id));
+    }
+
     /// <summary>Redimensiona a barra até o novo fim: a duração passa a ser os
     /// dias úteis entre o início e ele, nunca menos de um.</summary>
     public override void RedimensionarAte(Guid tarefaId, DateOnly novoFim)

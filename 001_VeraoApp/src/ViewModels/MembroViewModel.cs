@@ -148,7 +148,7 @@ public partial class MembroViewModel : ViewModelBase
     }
 
     private void AtualizarValidade() =>
-        DocumentoOk = Documentos.DocumentoValido(Documento);
+        DocumentoOk = Documentos.DocumentoValido(Documento, juridica: false);
 
     /// <summary>
     /// Passa os campos da tela para o membro e o salva no repositório.

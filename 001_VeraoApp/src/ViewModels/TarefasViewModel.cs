@@ -289,6 +289,26 @@ public partial class TarefasViewModel : ViewModelBase
 
 public partial class TarefaViewModel : ViewModelBase
 {
+    /// <summary>O cartão de uma linha do quadro; o fim e o atraso vêm do cronograma quando ele tem a tarefa.</summary>
+    public TarefaViewModel(Repositorio.TarefaNoQuadro linha, DateOnly? fim, bool? atrasada)
+    {
+        var tarefa = linha.Tarefa;
+        var hoje = DateOnly.FromDateTime(DateTime.Today);
+        Id = tarefa.Id;
+        Titulo = tarefa.Titulo;
+        ProjetoNome = linha.ProjetoNome;
+        ProjetoCodigo = linha.ProjetoCodigo;
+        ResponsavelIniciais = linha.ResponsavelIniciais;
+        Prioridade = tarefa.Prioridade;
+        ChecklistTotal = linha.ChecklistTotal;
+        ChecklistFeitos = linha.ChecklistFeitos;
+        Concluida = tarefa.ConcluidaEm is not null;
+        ColunaId = tarefa.ColunaId;
+        Prazo = fim ?? tarefa.Prazo;
+        Atrasada = atrasada ?? tarefa.EstaAtrasada(hoje);
+        PrazoTexto = FormatarPrazo(Prazo, hoje, Concluida);
+    }
+
     public Guid Id { get; }
     public string Titulo { get; }
     public string ProjetoNome { get; }

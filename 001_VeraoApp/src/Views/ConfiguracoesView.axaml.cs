@@ -34,5 +34,10 @@ public partial class ConfiguracoesView : UserControl
         if (Vm != null) await Vm.SalvarAsync();
     }
 
+    private async void Convidar_Click(object? sender, RoutedEventArgs e)
+    {
+        if (Vm != null) await Vm.ConvidarAsync();
+    }
+
     private void Sair_Click(object? sender, RoutedEventArgs e) => Vm?.Sair();
 }

@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Verao.App.IO;
 using Verao.App.ViewModels;
 using Velopack;
 

@@ -6,9 +6,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Verao.App.ViewModels;
-using Verao.Core.Backup;
-using Verao.Core.Projetos;
-using Verao.Core.Tarefas;
 
 namespace Verao.App.Views;
 

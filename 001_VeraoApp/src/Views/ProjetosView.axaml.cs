@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Verao.App.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Input;
