@@ -24,17 +24,6 @@ public static class AppDeTeste
 
 public class AppTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
 {
-    /// <summary>Uma conta dona de um escritório e o espelho dele já baixado, como a abertura prepara.</summary>
-    async Task<(Sessao Sessao, Repositorio Repo)> Escritorio()
-    {
-        var sessao = servidor.NovaSessao();
-        await sessao.CadastrarAsync(ServidorLocal.NovoEmail(), "segredo1");
-        await sessao.CriarEscritorioAsync("Escritório Verão", "Ana Ribeiro");
-        var banco = Ambiente.NovoEspelho();
-        await new Espelho(banco, sessao).BaixarTudoAsync();
-        return (sessao, new Repositorio(banco));
-    }
-
     [Fact]
     public async Task Entrada_recusa_email_implausivel_cadastra_e_cria_o_escritorio()
     {
@@ -81,7 +70,7 @@ public class AppTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
     [AvaloniaFact]
     public async Task MainWindow_abre_no_quadro_e_cada_secao_trazida_mostra_a_sua_tela()
     {
-        var (sessao, repo) = await Escritorio();
+        var (sessao, repo) = await servidor.EscritorioEspelhado();
         var modelo = new MainViewModel(repo, sessao);
         Assert.Equal("Tarefas", modelo.SelectedSection.Title);
         Assert.Equal(new[] { "Projetos", "Equipe", "Tarefas", "Cronograma", "Templates", "Tempo", "Contatos",
@@ -106,7 +95,7 @@ public class AppTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
     [AvaloniaFact]
     public async Task Configuracoes_carrega_salva_o_que_uma_nova_carga_le_e_gera_convite()
     {
-        var (sessao, _) = await Escritorio();
+        var (sessao, _) = await servidor.EscritorioEspelhado();
         var config = new ConfiguracoesViewModel(sessao);
         await config.CarregarAsync();
         Assert.Equal("Escritório Verão", config.Nome);
@@ -185,7 +174,7 @@ public class AppTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
     [AvaloniaFact]
     public async Task Tempo_inicia_para_e_lanca_a_mao_conferindo_os_horarios()
     {
-        var (sessao, repo) = await Escritorio();
+        var (sessao, repo) = await servidor.EscritorioEspelhado();
         var tarefa = repo.CriarTarefa("Medição", repo.ListarColunas()[0].Id);
         var tempo = new TempoViewModel(repo, sessao);
         var mudou = 0;

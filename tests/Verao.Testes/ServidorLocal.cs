@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Verao.Data;
 using Verao.Data.Servidor;
 
 namespace Verao.Testes;
@@ -47,6 +48,17 @@ public sealed class ServidorLocal : IAsyncLifetime, ILoggerProvider
         await convidada.CadastrarAsync(email, "segredo2");
         await convidada.AceitarConviteAsync(await dona.CriarConviteAsync(email), "Bruno Costa");
         return (dona, convidada);
+    }
+
+    /// <summary>Uma conta dona de um escritório e o espelho dele já baixado, como a abertura prepara.</summary>
+    public async Task<(Sessao Sessao, Repositorio Repo)> EscritorioEspelhado()
+    {
+        var sessao = NovaSessao();
+        await sessao.CadastrarAsync(NovoEmail(), "segredo1");
+        await sessao.CriarEscritorioAsync("Escritório Verão", "Ana Ribeiro");
+        var banco = Ambiente.NovoEspelho();
+        await new Espelho(banco, sessao).BaixarTudoAsync();
+        return (sessao, new Repositorio(banco));
     }
 
     public string? UltimoLog(string contendo)
