@@ -1,10 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Verao.App.ViewModels;
 using Verao.App.Views;
+using Verao.Data;
 
 namespace Verao.Testes;
 
@@ -68,5 +71,89 @@ public class TelasTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
         tempo.IniciarCommand.Execute(null);
 
         Assert.Equal(new[] { "Ana Ribeiro · Planta baixa" }, modelo.Revoada);
+    }
+
+    /// <summary>Clica com o botão esquerdo no meio do controle.</summary>
+    static void Clicar(Window janela, Control alvo)
+    {
+        var meio = alvo.TranslatePoint(new Point(alvo.Bounds.Width / 2, alvo.Bounds.Height / 2), janela)!.Value;
+        janela.MouseDown(meio, MouseButton.Left);
+        janela.MouseUp(meio, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    static Border Linha(Window janela, string nome) => janela.GetVisualDescendants().OfType<Border>()
+        .First(b => b.Classes.Contains("linhaLista") && Textos(b).Contains(nome));
+
+    [AvaloniaFact]
+    public void Contatos_e_Equipe_listam_as_linhas_e_o_clique_abre_a_ficha()
+    {
+        var repo = new Repositorio(Ambiente.NovoEspelho());
+        var ana = repo.CriarContato("Ana Souza");
+        repo.CriarContato("Loja Azul");
+        repo.CriarMembro("Bruno Costa");
+        var desligada = repo.ObterMembro(repo.CriarMembro("Clara Dias"))!;
+        desligada.Ativo = false;
+        repo.SalvarMembro(desligada);
+
+        var contatos = new ContatosViewModel(repo);
+        var janela = Mostrar(new ContatosView { DataContext = contatos });
+        Assert.Contains("Loja Azul", Textos(janela));
+        Clicar(janela, Linha(janela, "Ana Souza"));
+        Assert.Equal(ana, contatos.Editando?.Id);
+        Assert.Contains(janela.GetVisualDescendants(), v => v is ContatoView);
+        janela.Close();
+
+        var equipe = new EquipeViewModel(repo, () => { });
+        janela = Mostrar(new EquipeView { DataContext = equipe });
+        Assert.Contains("Desligado", Textos(janela));
+        Clicar(janela, Linha(janela, "Bruno Costa"));
+        Assert.Equal("Bruno Costa", equipe.Editando?.Nome);
+        Assert.Contains(janela.GetVisualDescendants(), v => v is MembroView);
+        janela.Close();
+    }
+
+    [Fact]
+    public void Ficha_do_contato_confere_o_documento_pelo_tipo_e_mascara_o_telefone()
+    {
+        var repo = new Repositorio(Ambiente.NovoEspelho());
+        repo.CriarContato("Loja");
+        var contato = new ContatoViewModel(repo.ListarContatos().Single(), repo);
+        contato.DefinirTipoCommand.Execute("juridica");
+        contato.Documento = "11222333000181";
+        contato.ConfirmarDocumento();
+        Assert.True(contato.DocumentoOk);
+        Assert.Equal("11.222.333/0001-81", contato.Documento);
+
+        contato.DefinirTipoCommand.Execute("fisica");
+        contato.Documento = "529.982.247-24";
+        contato.ConfirmarDocumento();
+        Assert.False(contato.DocumentoOk);
+        contato.Telefone = "31912345678";
+        contato.ConfirmarTelefone();
+        Assert.Equal("(31) 91234-5678", contato.Telefone);
+
+        var gravado = repo.ListarContatos().Single();
+        Assert.Equal(("52998224724", "31912345678"), (gravado.Documento, gravado.Telefone));
+    }
+
+    [AvaloniaFact]
+    public async Task Integrante_desligado_sai_da_lista_de_responsaveis_da_ficha_aberta()
+    {
+        var (sessao, repo) = await servidor.EscritorioEspelhado();
+        repo.CriarTarefa("Planta", repo.ListarColunas()[0].Id);
+        repo.CriarMembro("Bruno Costa");
+        var modelo = new MainViewModel(repo, sessao);
+        var tarefas = (TarefasViewModel)modelo.Sections.Single(s => s.Title == "Tarefas").Conteudo;
+        var equipe = (EquipeViewModel)modelo.Sections.Single(s => s.Title == "Equipe").Conteudo;
+        tarefas.AbrirTarefa(tarefas.Colunas.SelectMany(c => c.Tarefas).Single());
+        Assert.Contains(tarefas.Edicao!.Membros, m => m.Nome == "Bruno Costa");
+
+        equipe.Abrir(equipe.Membros.Single(m => m.Nome == "Bruno Costa"));
+        equipe.Editando!.Ativo = false;
+        equipe.VoltarCommand.Execute(null);
+
+        Assert.DoesNotContain(tarefas.Edicao!.Membros, m => m.Nome == "Bruno Costa");
+        Assert.Contains(tarefas.Edicao.Membros, m => m.Nome == "Ana Ribeiro");
     }
 }
