@@ -48,10 +48,10 @@ public partial class ProjetosView : UserControl
         var chip = new Border();
         Grid.SetColumn(chip, 0);
         chip.Classes.Add("chip");
-        chip.Bind(Visual.IsVisibleProperty, new Binding("TemCategoria"));
+        chip.Bind(Visual.IsVisibleProperty, new Binding("TemCodigo"));
         var chipTexto = new TextBlock();
         chipTexto.Classes.Add("chipTexto");
-        chipTexto.Bind(TextBlock.TextProperty, new Binding("Categoria"));
+        chipTexto.Bind(TextBlock.TextProperty, new Binding("Codigo"));
         chip.Child = chipTexto;
         cabecalho.Children.Add(chip);
 
@@ -65,7 +65,7 @@ public partial class ProjetosView : UserControl
         selo.BindClass("arquivado", new Binding("Arquivado"), null);
         var seloTexto = new TextBlock();
         seloTexto.Classes.Add("seloTexto");
-        seloTexto.Bind(TextBlock.TextProperty, new Binding("StatusTexto"));
+        seloTexto.Bind(TextBlock.TextProperty, new Binding("SituacaoTexto"));
         selo.Child = seloTexto;
         cabecalho.Children.Add(selo);
 
@@ -80,8 +80,8 @@ public partial class ProjetosView : UserControl
         textos.Children.Add(titulo);
 
         var descricao = new TextBlock();
-        descricao.Bind(TextBlock.TextProperty, new Binding("Descricao"));
-        descricao.Bind(Visual.IsVisibleProperty, new Binding("TemDescricao"));
+        descricao.Bind(TextBlock.TextProperty, new Binding("Cliente"));
+        descricao.Bind(Visual.IsVisibleProperty, new Binding("TemCliente"));
         descricao.FontSize = 11.5;
         // A resource observable rather than a one-time lookup, so the colour follows a theme
         // change on cards already built.
@@ -98,7 +98,7 @@ public partial class ProjetosView : UserControl
         // Progresso is a fraction, not a percentage: 3 of 4 tasks done binds 0.75 and fills three
         // quarters of the bar.
         barra.Maximum = 1;
-        barra.Bind(ProgressBar.ValueProperty, new Binding("Progresso"));
+        barra.Bind(ProgressBar.ValueProperty, new Binding("TarefasFracao"));
         progresso.Children.Add(barra);
 
         var resumo = new TextBlock { FontSize = 10.5 };
@@ -106,15 +106,15 @@ public partial class ProjetosView : UserControl
         // Only the count is bound; the fixed words stay as plain runs, so the line reads like "3/4
         // tarefas concluídas" if ResumoTarefas gives "3/4".
         var resumoContagem = new Run();
-        resumoContagem.Bind(Run.TextProperty, new Binding("ResumoTarefas"));
+        resumoContagem.Bind(Run.TextProperty, new Binding("TarefasTexto"));
         resumo.Inlines!.Add(resumoContagem);
         resumo.Inlines.Add(" ");
         resumo.Inlines.Add(new Run { Text = "tarefas concluídas" });
         progresso.Children.Add(resumo);
 
         var prazo = new TextBlock();
-        prazo.Bind(TextBlock.TextProperty, new Binding("PrazoTexto"));
-        prazo.Bind(Visual.IsVisibleProperty, new Binding("TemPrazo"));
+        prazo.Bind(TextBlock.TextProperty, new Binding("EntregaTexto"));
+        prazo.Bind(Visual.IsVisibleProperty, new Binding("TemEntrega"));
         prazo.Classes.Add("prazoProjeto");
         prazo.BindClass("vencido", new Binding("Atrasado"), null);
         prazo.FontSize = 11;

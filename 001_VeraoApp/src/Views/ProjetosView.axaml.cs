@@ -18,6 +18,8 @@ public partial class ProjetosView : UserControl
     public ProjetosView()
     {
         InitializeComponent();
+        Grade.ItemsPanel = ProjetosItemsPanel;
+        Grade.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ProjetoCardViewModel>((_, _) => CriarCartaoProjeto());
         // Tunnel routing runs this before the pressed control's own handlers, so a click elsewhere
         // confirms pending edits even when a button or card then marks the press handled.
         AddHandler(PointerPressedEvent, AoClicarNaTela, RoutingStrategies.Tunnel);
