@@ -48,9 +48,7 @@ public class CronogramaTestes
     public void CronogramaView_mostra_uma_barra_por_tarefa_do_projeto_e_a_ligacao()
     {
         var c = Cronograma();
-        var janela = new Window { Content = new CronogramaView { DataContext = c }, Width = 1300, Height = 850 };
-        janela.Show();
-        Dispatcher.UIThread.RunJobs();
+        var janela = TelasTestes.Mostrar(new CronogramaView { DataContext = c });
 
         var barras = janela.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("barra")).ToList();
         Assert.Equal(2, barras.Count);

@@ -124,9 +124,7 @@ public class ModelosTestes
         var modelo = ModeloDeTres();
         _repo.CriarModelo("Vazio");
         var modelos = new ModelosViewModel(_repo);
-        var janela = new Window { Content = new ModelosView { DataContext = modelos }, Width = 1300, Height = 850 };
-        janela.Show();
-        Dispatcher.UIThread.RunJobs();
+        var janela = TelasTestes.Mostrar(new ModelosView { DataContext = modelos });
         List<string?> Textos() => janela.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
         List<string?> Caixas() => janela.GetVisualDescendants().OfType<TextBox>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
         Assert.Contains("Reforma", Textos());

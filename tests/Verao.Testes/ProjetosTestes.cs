@@ -1,8 +1,5 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Verao.App.ViewModels;
@@ -34,9 +31,7 @@ public class ProjetosTestes
         _repo.CriarProjeto("Loja");
 
         var projetos = new ProjetosViewModel(_repo);
-        var janela = new Window { Content = new ProjetosView { DataContext = projetos }, Width = 1300, Height = 850 };
-        janela.Show();
-        Dispatcher.UIThread.RunJobs();
+        var janela = TelasTestes.Mostrar(new ProjetosView { DataContext = projetos });
 
         var cartoes = janela.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("cartaoProjeto")).ToList();
         Assert.Equal(2, cartoes.Count);
@@ -49,10 +44,7 @@ public class ProjetosTestes
         Assert.Contains("entrega em 5 dias", textos);
         Assert.Equal(0.5, cartao.GetVisualDescendants().OfType<ProgressBar>().Single().Value);
 
-        var meio = cartao.TranslatePoint(new Point(cartao.Bounds.Width / 2, 20), janela)!.Value;
-        janela.MouseDown(meio, MouseButton.Left);
-        janela.MouseUp(meio, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        TelasTestes.Clicar(janela, cartao);
         Assert.Equal("Residência", projetos.Edicao?.Nome);
         Assert.Contains(janela.GetVisualDescendants().OfType<TextBox>(), t => t.IsEffectivelyVisible && t.Text == "Residência");
         janela.Close();

@@ -1,8 +1,5 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Verao.App.ViewModels;
@@ -32,9 +29,7 @@ public class QuadroTestes
     {
         _repo.SemearSePrimeiraVez();
         var quadro = new TarefasViewModel(_repo);
-        var janela = new Window { Content = new TarefasView { DataContext = quadro }, Width = 1300, Height = 850 };
-        janela.Show();
-        Dispatcher.UIThread.RunJobs();
+        var janela = TelasTestes.Mostrar(new TarefasView { DataContext = quadro });
         var textos = janela.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("A fazer", textos);
         Assert.Contains("Em andamento", textos);
@@ -43,10 +38,7 @@ public class QuadroTestes
 
         var cartao = janela.GetVisualDescendants().OfType<Border>()
             .First(b => b.DataContext is TarefaViewModel { Titulo: "Layout comercial" } && b.Classes.Contains("cartao"));
-        var meio = cartao.TranslatePoint(new Point(cartao.Bounds.Width / 2, 12), janela)!.Value;
-        janela.MouseDown(meio, MouseButton.Left);
-        janela.MouseUp(meio, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        TelasTestes.Clicar(janela, cartao);
 
         Assert.Equal("Layout comercial", quadro.Edicao?.Titulo);
         Assert.True(janela.GetVisualDescendants().OfType<EdicaoTarefaView>().Single().IsEffectivelyVisible);

@@ -14,7 +14,7 @@ namespace Verao.Testes;
 /// <summary>As telas das seções, abertas numa janela sem tela, com o stand-in do servidor.</summary>
 public class TelasTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
 {
-    static Window Mostrar(Control tela)
+    internal static Window Mostrar(Control tela)
     {
         var janela = new Window { Content = tela, Width = 1300, Height = 850 };
         janela.Show();
@@ -74,7 +74,7 @@ public class TelasTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
     }
 
     /// <summary>Clica com o botão esquerdo no meio do controle.</summary>
-    static void Clicar(Window janela, Control alvo)
+    internal static void Clicar(Window janela, Control alvo)
     {
         var meio = alvo.TranslatePoint(new Point(alvo.Bounds.Width / 2, alvo.Bounds.Height / 2), janela)!.Value;
         janela.MouseDown(meio, MouseButton.Left);

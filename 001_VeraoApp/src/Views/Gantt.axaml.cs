@@ -189,14 +189,6 @@ public partial class Gantt : UserControl
         };
         visual.ContextMenu = new ContextMenu { Items = { excluir } };
 
-        visual.PointerMoved += (_, e) =>
-        {
-            if (_barra is null)
-            {
-                var x = e.GetPosition(visual).X;
-                visual.Cursor = new Cursor(x < Borda || x > visual.Width - Borda ? StandardCursorType.SizeWestEast : StandardCursorType.Hand);
-            }
-        };
         visual.PointerPressed += AoPressionar;
         visual.PointerMoved += AoArrastar;
         visual.PointerReleased += AoSoltar;
@@ -206,15 +198,24 @@ public partial class Gantt : UserControl
     private void AoPressionar(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Border { Tag: BarraViewModel barra } visual || !e.GetCurrentPoint(visual).Properties.IsLeftButtonPressed) return;
-        var x = e.GetPosition(visual).X;
-        _gesto = x < Borda ? Gesto.Inicio : x > visual.Width - Borda ? Gesto.Fim : Gesto.Mover;
+        _gesto = GestoEm(visual, e);
         (_barra, _visual, _de, _dias, _arrastando) = (barra, visual, e.GetPosition(Grafico), 0, false);
         e.Pointer.Capture(visual);
         e.Handled = true;
     }
 
+    /// <summary>As bordas da barra pegam o início e o fim; o resto do corpo move.</summary>
+    private static Gesto GestoEm(Border visual, PointerEventArgs e)
+    {
+        var x = e.GetPosition(visual).X;
+        return x < Borda ? Gesto.Inicio : x > visual.Width - Borda ? Gesto.Fim : Gesto.Mover;
+    }
+
     private void AoArrastar(object? sender, PointerEventArgs e)
     {
+        // Sem arraste, o ponteiro só mostra o que apertar ali faria.
+        if (_barra is null && sender is Border sob)
+            sob.Cursor = new Cursor(GestoEm(sob, e) == Gesto.Mover ? StandardCursorType.Hand : StandardCursorType.SizeWestEast);
         if (_modelo is not { } m || _barra is not { } barra || _visual is not { } visual) return;
         var dx = e.GetPosition(Grafico).X - _de.X;
         if (!_arrastando && Math.Abs(dx) < 4) return;
