@@ -1,3 +1,4 @@
+// STAND-IN: parte do substituto do servidor do escritório (ver Program.cs).
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+// STAND-IN: parte do substituto do servidor do escritório (ver Program.cs).
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;

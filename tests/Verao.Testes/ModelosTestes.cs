@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Verao.App.ViewModels;
@@ -141,5 +143,38 @@ public class ModelosTestes
         Assert.DoesNotContain("Layout", Caixas());
         Assert.Equal(3, janela.GetVisualDescendants().OfType<Border>().Count(b => b.Classes.Contains("barra") && b.IsEffectivelyVisible));
         janela.Close();
+    }
+
+    [AvaloniaFact]
+    public void Etapa_renomeada_com_Enter_grava_uma_vez_e_a_tela_segue_de_pe()
+    {
+        var modelo = ModeloDeTres();
+        var modelos = new ModelosViewModel(_repo);
+        var janela = TelasTestes.Mostrar(new ModelosView { DataContext = modelos });
+        modelos.Abrir(modelo);
+        Dispatcher.UIThread.RunJobs();
+
+        var caixa = janela.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "Projeto");
+        caixa.Focus();
+        caixa.Text = "Desenho";
+        janela.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(new[] { "Levantamento", "Desenho", "Desenho" }, _repo.ListarTarefasDoModelo(modelo).Select(t => t.Etapa));
+        Assert.Equal(new[] { "Levantamento", "Desenho" }, modelos.Etapas.Select(e => e.Titulo));
+        janela.Close();
+    }
+
+    [AvaloniaFact]
+    public void Sincronismo_nao_refaz_o_template_aberto()
+    {
+        var modelo = ModeloDeTres();
+        var principal = new MainViewModel(_repo);
+        var modelos = (ModelosViewModel)principal.Sections.Single(s => s.Title == "Templates").Conteudo;
+        modelos.Abrir(modelo);
+        var linha = modelos.Tarefas[0];
+
+        principal.RecarregarTudo();
+        Assert.Same(linha, modelos.Tarefas[0]);
     }
 }

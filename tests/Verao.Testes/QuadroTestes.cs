@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -42,6 +44,23 @@ public class QuadroTestes
 
         Assert.Equal("Layout comercial", quadro.Edicao?.Titulo);
         Assert.True(janela.GetVisualDescendants().OfType<EdicaoTarefaView>().Single().IsEffectivelyVisible);
+        janela.Close();
+    }
+
+    [AvaloniaFact]
+    public void Nome_da_coluna_em_edicao_recebe_o_cursor_quando_aparece()
+    {
+        var quadro = Quadro();
+        var janela = TelasTestes.Mostrar(new TarefasView { DataContext = quadro });
+        TextBox Caixa(string nome) => janela.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == nome);
+
+        quadro.Colunas[1].Editando = true; // o que o toque duplo no nome faz
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Caixa("Em andamento").IsFocused);
+
+        quadro.AdicionarColunaCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Caixa("Nova coluna").IsFocused);
         janela.Close();
     }
 
@@ -128,5 +147,24 @@ public class QuadroTestes
         var itens = _repo.ListarChecklist(tarefa);
         Assert.Equal(new[] { "fachada", "recuos", "cortes" }, itens.Select(i => i.Texto));
         Assert.True(itens.Single(i => i.Texto == "cortes").Feito);
+    }
+
+    [AvaloniaFact]
+    public void Pegador_do_item_do_checklist_e_desenhado_e_recebe_o_ponteiro()
+    {
+        var quadro = Quadro();
+        var tarefa = _repo.CriarTarefa("Planta", quadro.Colunas[0].Id);
+        _repo.AdicionarItemChecklist(tarefa, "recuos");
+        var janela = TelasTestes.Mostrar(new EdicaoTarefaView { DataContext = new EdicaoTarefaViewModel(_repo.ObterTarefa(tarefa)!, _repo, () => { }) });
+        var pegador = janela.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("pegador"));
+
+        Assert.NotNull(pegador.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Single().Stroke);
+        pegador.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        var meio = pegador.TranslatePoint(new Point(pegador.Bounds.Width / 2, pegador.Bounds.Height / 2), janela)!.Value;
+        Assert.Contains(pegador, (janela.InputHitTest(meio) as Visual)!.GetSelfAndVisualAncestors());
+        janela.Close();
     }
 }

@@ -58,6 +58,28 @@ public class TelasTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
     }
 
     [AvaloniaFact]
+    public void Tempo_filtro_escolhido_fica_na_caixa()
+    {
+        var repo = new Repositorio(Ambiente.NovoEspelho());
+        repo.CriarProjeto("Casa Azul");
+        var tempo = new TempoViewModel(repo);
+        var janela = Mostrar(new TempoView { DataContext = tempo });
+        var caixa = janela.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource == tempo.OpcoesFiltro);
+        Assert.Equal(new[] { "Todos os projetos" }, Textos(caixa));
+
+        caixa.IsDropDownOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        Clicar(janela, caixa.GetRealizedContainers().OfType<ComboBoxItem>().Single(i => i.DataContext is OpcaoTempo { Nome: "Casa Azul" }));
+        Assert.Equal("Casa Azul", tempo.FiltroEscolhido?.Nome);
+        Assert.Equal(new[] { "Casa Azul" }, Textos(caixa));
+        repo.CriarProjeto("Loja");
+        tempo.Carregar();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(new[] { "Casa Azul" }, Textos(caixa));
+        janela.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Cronometro_iniciado_poe_a_pessoa_na_Revoada_na_hora()
     {
         var (sessao, repo) = await servidor.EscritorioEspelhado();

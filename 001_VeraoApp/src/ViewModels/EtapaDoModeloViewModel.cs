@@ -51,12 +51,12 @@ public partial class EtapaDoModeloViewModel : ViewModelBase
     [RelayCommand]
     private void Alternar() => Recolhida = !Recolhida;
 
-    /// <summary>Renomeia a etapa em cada tarefa dela, quando o nome mudou.</summary>
+    /// <summary>Renomeia a etapa em cada tarefa dela, quando o nome mudou; chamar de novo não faz nada.</summary>
     public void Confirmar()
     {
         var nome = Titulo.Trim();
         Titulo = nome;
-        if (nome == Original) return;
+        if (_tarefas.All(t => t.Etapa == nome)) return;
         foreach (var tarefa in _tarefas)
         {
             tarefa.Etapa = nome;

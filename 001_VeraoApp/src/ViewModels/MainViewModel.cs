@@ -200,7 +200,8 @@ public partial class MainViewModel : ViewModelBase
     /// <summary>True se algum cadastro está em edição — o tick do sincronismo não atualiza nesse caso.</summary>
     public bool AlguemEditando =>
         (_tarefas?.PainelAberto ?? false) || (_contatos?.EstaEditando ?? false)
-        || (_equipe?.EstaEditando ?? false) || (_tempo?.EstaEditando ?? false);
+        || (_equipe?.EstaEditando ?? false) || (_tempo?.EstaEditando ?? false)
+        || (_modelos?.EstaAberto ?? false);
 
     /// <summary>Recarrega do espelho tudo o que o sincronismo pode ter trazido de outra máquina.</summary>
     public void RecarregarTudo()

@@ -81,10 +81,13 @@ public partial class TempoViewModel : ViewModelBase
         try
         {
             var filtro = FiltroEscolhido?.Id;
-            OpcoesFiltro.Clear();
-            OpcoesFiltro.Add(new OpcaoTempo(null, "Todos os projetos"));
-            foreach (var p in _repo.ListarProjetos())
-                OpcoesFiltro.Add(new OpcaoTempo(p.Id, p.Nome));
+            // Refazer as opções enquanto a caixa recebe a escolha deixaria a caixa em branco.
+            OpcaoTempo[] projetos = [new(null, "Todos os projetos"), .. _repo.ListarProjetos().Select(p => new OpcaoTempo(p.Id, p.Nome))];
+            if (!projetos.SequenceEqual(OpcoesFiltro))
+            {
+                OpcoesFiltro.Clear();
+                foreach (var opcao in projetos) OpcoesFiltro.Add(opcao);
+            }
             FiltroEscolhido = OpcoesFiltro.FirstOrDefault(o => o.Id == filtro) ?? OpcoesFiltro[0];
 
             var tarefa = TarefaEscolhida?.Id;

@@ -81,6 +81,12 @@ public partial class TarefasView : UserControl
         if (sender is TextBox { DataContext: ColunaViewModel { Editando: true } } caixa) caixa.Focus();
     }
 
+    /// <summary>O toque duplo mostra a caixa que já estava na árvore: o cursor vai para ela quando aparece.</summary>
+    private void NomeColuna_Mudou(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == IsVisibleProperty && sender is TextBox { IsVisible: true } caixa) caixa.Focus();
+    }
+
     private void NomeColuna_KeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter || sender is not Control { DataContext: ColunaViewModel coluna }) return;
