@@ -166,15 +166,23 @@ public class ModelosTestes
     }
 
     [AvaloniaFact]
-    public void Sincronismo_nao_refaz_o_template_aberto()
+    public void Sincronismo_nao_refaz_o_template_aberto_na_tela_mas_atualiza_as_outras_secoes()
     {
         var modelo = ModeloDeTres();
         var principal = new MainViewModel(_repo);
-        var modelos = (ModelosViewModel)principal.Sections.Single(s => s.Title == "Templates").Conteudo;
+        var secaoModelos = principal.Sections.Single(s => s.Title == "Templates");
+        var modelos = (ModelosViewModel)secaoModelos.Conteudo;
+        var quadro = (TarefasViewModel)principal.Sections.Single(s => s.Title == "Tarefas").Conteudo;
+        principal.SelectedSection = secaoModelos;
         modelos.Abrir(modelo);
         var linha = modelos.Tarefas[0];
 
         principal.RecarregarTudo();
         Assert.Same(linha, modelos.Tarefas[0]);
+
+        principal.SelectedSection = principal.Sections.Single(s => s.Conteudo == quadro);
+        _repo.CriarTarefa("Vistoria", _repo.CriarColuna("A fazer")); // vinda de outro computador
+        principal.RecarregarTudo();
+        Assert.Equal("Vistoria", quadro.Colunas.Single().Tarefas.Single().Titulo);
     }
 }

@@ -49,19 +49,24 @@ public class QuadroTestes
     }
 
     [AvaloniaFact]
-    public void Nome_da_coluna_em_edicao_recebe_o_cursor_quando_aparece()
+    public void Nome_da_coluna_em_edicao_recebe_o_cursor_e_o_que_se_digita_substitui_o_nome()
     {
         var quadro = Quadro();
         var janela = TelasTestes.Mostrar(new TarefasView { DataContext = quadro });
-        TextBox Caixa(string nome) => janela.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == nome);
+        void Digitar(string texto)
+        {
+            Dispatcher.UIThread.RunJobs();
+            janela.KeyTextInput(texto);
+            janela.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        }
 
         quadro.Colunas[1].Editando = true; // o que o toque duplo no nome faz
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(Caixa("Em andamento").IsFocused);
+        Digitar("Em obra");
+        Assert.Equal("Em obra", quadro.Colunas[1].Nome);
 
         quadro.AdicionarColunaCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(Caixa("Nova coluna").IsFocused);
+        Digitar("Revisao");
+        Assert.Equal("Revisao", quadro.Colunas[^1].Nome);
         janela.Close();
     }
 

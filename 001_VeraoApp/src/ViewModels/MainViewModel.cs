@@ -201,7 +201,7 @@ public partial class MainViewModel : ViewModelBase
     public bool AlguemEditando =>
         (_tarefas?.PainelAberto ?? false) || (_contatos?.EstaEditando ?? false)
         || (_equipe?.EstaEditando ?? false) || (_tempo?.EstaEditando ?? false)
-        || (_modelos?.EstaAberto ?? false);
+        || SelectedSection?.Conteudo is ModelosViewModel { EstaAberto: true };
 
     /// <summary>Recarrega do espelho tudo o que o sincronismo pode ter trazido de outra máquina.</summary>
     public void RecarregarTudo()

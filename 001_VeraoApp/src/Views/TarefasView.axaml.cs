@@ -78,13 +78,13 @@ public partial class TarefasView : UserControl
 
     private void NomeColuna_Aparece(object? sender, VisualTreeAttachmentEventArgs e)
     {
-        if (sender is TextBox { DataContext: ColunaViewModel { Editando: true } } caixa) caixa.Focus();
+        if (sender is TextBox { DataContext: ColunaViewModel { Editando: true } } caixa) { caixa.Focus(); caixa.SelectAll(); }
     }
 
-    /// <summary>O toque duplo mostra a caixa que já estava na árvore: o cursor vai para ela quando aparece.</summary>
+    /// <summary>O toque duplo mostra a caixa que já estava na árvore: o cursor vai para ela quando aparece, com o nome selecionado para ser substituído.</summary>
     private void NomeColuna_Mudou(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        if (e.Property == IsVisibleProperty && sender is TextBox { IsVisible: true } caixa) caixa.Focus();
+        if (e.Property == IsVisibleProperty && sender is TextBox { IsVisible: true } caixa) { caixa.Focus(); caixa.SelectAll(); }
     }
 
     private void NomeColuna_KeyDown(object? sender, KeyEventArgs e)
