@@ -71,6 +71,20 @@ public class QuadroTestes
     }
 
     [Fact]
+    public void Sincronismo_nao_refaz_o_quadro_enquanto_uma_coluna_e_nomeada()
+    {
+        _repo.CriarColuna("A fazer");
+        var principal = new MainViewModel(_repo);
+        var quadro = (TarefasViewModel)principal.Sections.Single(s => s.Title == "Tarefas").Conteudo;
+        quadro.AdicionarColunaCommand.Execute(null);
+        var nova = quadro.Colunas[^1];
+
+        principal.RecarregarTudo(); // a coluna salva volta do servidor como mudança
+        Assert.Same(nova, quadro.Colunas[^1]);
+        Assert.True(nova.Editando);
+    }
+
+    [Fact]
     public void Tarefa_nova_entra_na_coluna_e_a_coluna_que_conclui_marca_e_desmarca()
     {
         var quadro = Quadro();

@@ -199,7 +199,8 @@ public partial class MainViewModel : ViewModelBase
 
     /// <summary>True se algum cadastro está em edição — o tick do sincronismo não atualiza nesse caso.</summary>
     public bool AlguemEditando =>
-        (_tarefas?.PainelAberto ?? false) || (_contatos?.EstaEditando ?? false)
+        (_tarefas?.PainelAberto ?? false) || (_tarefas?.Colunas.Any(c => c.Editando) ?? false)
+        || (_contatos?.EstaEditando ?? false)
         || (_equipe?.EstaEditando ?? false) || (_tempo?.EstaEditando ?? false)
         || SelectedSection?.Conteudo is ModelosViewModel { EstaAberto: true };
 
