@@ -70,7 +70,9 @@ public class QuadroTestes
         janela.Close();
     }
 
-    [Fact]
+    // Na thread da tela: os DispatcherTimer do MainViewModel, criados em outra thread, fariam
+    // dela a thread da tela e derrubariam a abertura do teste com tela que viesse a seguir.
+    [AvaloniaFact]
     public void Sincronismo_nao_refaz_o_quadro_enquanto_uma_coluna_e_nomeada()
     {
         _repo.CriarColuna("A fazer");
