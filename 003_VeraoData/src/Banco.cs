@@ -56,7 +56,10 @@ public sealed class Banco
         // Foreign keys are per connection in SQLite, so this must run on every open; without it ON
         // DELETE SET NULL and CASCADE do nothing.
         cmd.CommandText = "PRAGMA foreign_keys = ON;";
-        cmd.ExecuteNonQuery();
+        // A file that does not read with the key fails here; its connection is closed before the
+        // error goes on, so no handle is left open on the file.
+        try { cmd.ExecuteNonQuery(); }
+        catch { con.Dispose(); throw; }
         return con;
     }
 }

@@ -32,11 +32,12 @@ public static class ChaveDoEspelho
             if (System.IO.File.Exists(arq))
                 return Decifrar(System.IO.File.ReadAllBytes(arq));
         }
-        catch
+        catch (Exception e) when (e is not IOException)
         {
             // Reaching here means the stored key could not be unprotected; the mirror encrypted
             // with it is unreadable too, so both are deleted and a fresh key and mirror are made
-            // below.
+            // below. A file that could not be read (locked, I/O error) is no such proof: that
+            // error goes to the caller and the key and the mirror stay.
             try { System.IO.File.Delete(arq); } catch { /* ignore */ }
             try { System.IO.File.Delete(Banco.CaminhoDoEspelho(empresaId)); } catch { /* ignore */ }
         }

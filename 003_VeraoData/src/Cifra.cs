@@ -74,8 +74,9 @@ internal static class Cifra
         }
         catch
         {
-            // On any failure the plain original stays in place, so the next open retries the
-            // conversion.
+            // On any failure the plain original stays in place (put back from the backup when the
+            // swap stopped halfway), so the next open retries the conversion.
+            try { if (!File.Exists(caminho) && File.Exists(bak)) File.Move(bak, caminho); } catch { /* ignore */ }
             try { File.Delete(tmp); } catch { /* ignore */ }
         }
     }

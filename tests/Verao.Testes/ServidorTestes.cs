@@ -85,8 +85,56 @@ public class ServidorTestes(ServidorLocal servidor) : IClassFixture<ServidorLoca
     {
         var banco = Ambiente.NovoEspelho();
         var espelho = new Espelho(banco, sessao);
-        await espelho.AtualizarAsync();
+        Assert.True((await espelho.AtualizarAsync()).MudouAlgo); // a primeira vez baixa o espelho inteiro
         return (new Repositorio(banco), espelho);
+    }
+
+    /// <summary>Roda uma ação quando sai o pedido de gravar uma linha da tabela: o que se faz na tela durante o envio.</summary>
+    sealed class DuranteOEnvio() : DelegatingHandler(new HttpClientHandler())
+    {
+        public (string Tabela, Action Acao)? Proxima;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage pedido, CancellationToken ct)
+        {
+            if (Proxima is var (tabela, acao) && pedido.Method == HttpMethod.Post && pedido.RequestUri!.AbsolutePath.EndsWith("/" + tabela))
+            {
+                Proxima = null;
+                acao();
+            }
+            return base.SendAsync(pedido, ct);
+        }
+    }
+
+    [Fact]
+    public async Task Linha_editada_ou_apagada_durante_o_envio_segue_na_fila_para_a_rodada_seguinte()
+    {
+        var rede = new DuranteOEnvio();
+        var sessao = new Sessao(servidor.Config, new GuardaSessao(Path.Combine(Ambiente.Pasta, $"sessao-{Guid.NewGuid():N}.dat")), new HttpClient(rede));
+        await sessao.CadastrarAsync(ServidorLocal.NovoEmail(), "segredo1");
+        await sessao.CriarEscritorioAsync("Escritório Verão", "Ana Ribeiro");
+        var (repo, espelho) = await Espelhar(sessao);
+        var (repoB, b) = await Espelhar(sessao);
+        var tarefa = repo.CriarTarefa("Medição", repo.ListarColunas()[0].Id);
+        await espelho.EnviarPendentesAsync();
+
+        void Renomear(string titulo) { var t = repo.ObterTarefa(tarefa)!; t.Titulo = titulo; repo.SalvarTarefa(t); }
+        Renomear("Medição da sala");
+        rede.Proxima = ("tarefa", () => Renomear("Medição da cozinha"));
+        await espelho.EnviarPendentesAsync();
+        Assert.Equal(1, espelho.Pendentes());
+        await espelho.EnviarPendentesAsync();
+        await b.AtualizarAsync();
+        Assert.Equal("Medição da cozinha", repoB.ObterTarefa(tarefa)!.Titulo);
+
+        // O projeto sobe antes da tarefa; apagada enquanto ele sobe, a tarefa não volta do servidor.
+        Renomear("Medição final");
+        repo.CriarProjeto("Obra");
+        rede.Proxima = ("projeto", () => repo.ExcluirTarefa(tarefa));
+        await espelho.EnviarPendentesAsync();
+        await espelho.EnviarPendentesAsync();
+        await b.AtualizarAsync();
+        Assert.Null(repoB.ObterTarefa(tarefa));
+        Assert.Equal(0, espelho.Pendentes());
     }
 
     [Fact]

@@ -213,10 +213,12 @@ public sealed partial class Espelho
     {
         using SqliteConnection cn = this.cn.Abrir();
         using SqliteCommand cmd = cn.CreateCommand();
-        // Removes every queued entry for this row, whatever its operation.
-        cmd.CommandText = "delete from pendente where tabela = $t and linha_id = $i;";
+        // Removes the row's entry only while it still holds the operation that was sent, so a delete
+        // queued meanwhile over a sent write (or a write over a sent delete) stays for the next round.
+        cmd.CommandText = "delete from pendente where tabela = $t and linha_id = $i and operacao = $o;";
         cmd.Parameters.AddWithValue("$t", item.Tabela);
         cmd.Parameters.AddWithValue("$i", item.LinhaId);
+        cmd.Parameters.AddWithValue("$o", item.Operacao);
         cmd.ExecuteNonQuery();
     }
 
@@ -225,10 +227,13 @@ public sealed partial class Espelho
         JsonObject? linha = LerLinha(tabela, id);
         if (linha is null)
         {
-            // Returning true also takes the entry out of the queue, since there is nothing left to
-            // send.
+            // Returning true takes the write out of the queue, since there is nothing left to send;
+            // the delete that the row's removal queued stays.
             return true; // a linha sumiu por baixo da fila — nada a subir
         }
+
+        // The row as read, to tell after the send whether it changed on its way up.
+        string lida = linha.ToJsonString();
 
         // The company id is added to the body here; it is not one of the columns read from Mapa.
         linha["empresa_id"] = empresa.ToString();
@@ -249,7 +254,9 @@ public sealed partial class Espelho
                 ct,
                 true);
 
-            return true;
+            // A row edited or deleted while it went up keeps its entry, so the newer state goes up
+            // next round.
+            return LerLinha(tabela, id)?.ToJsonString() == lida;
         }
         catch (ErroServidor erro) when (erro.SemConexao)
         {

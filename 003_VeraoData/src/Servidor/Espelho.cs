@@ -387,8 +387,8 @@ public sealed partial class Espelho
     {
         /// <summary>
         /// Quer dizer se o quadro tem algo novo para mostrar: algo chegou
-        /// ou sumiu.
+        /// ou sumiu (Baixados -1: o espelho inteiro foi baixado de novo).
         /// </summary>
-        public bool MudouAlgo => Baixados > 0 || Removidos > 0;
+        public bool MudouAlgo => Baixados != 0 || Removidos > 0;
     }
 }

@@ -100,8 +100,6 @@ public sealed class Sessao : IDisposable
             var resposta = await AuthAsync("/token?grant_type=refresh_token",
                                            new { refresh_token = guardada.Value.Item1 }, ct);
             AplicarTokens(resposta);
-            await CarregarPerfilAsync(ct);
-            return true;
         }
         catch (ErroServidor e) when (!e.SemConexao)
         {
@@ -110,6 +108,10 @@ public sealed class Sessao : IDisposable
             _guarda.Apagar();
             return false;
         }
+        // Outside the try: a failed profile read says nothing against the token just renewed and
+        // saved, so its error goes to the caller and the token stays for the next opening.
+        await CarregarPerfilAsync(ct);
+        return true;
     }
 
     public void Sair()

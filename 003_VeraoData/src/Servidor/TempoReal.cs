@@ -45,7 +45,10 @@ namespace Verao.Data.Servidor
             // source, a new call starts a fresh loop.
             if (_parada != null) return;
             _parada = new CancellationTokenSource();
-            Task.Run(() => LacoAsync(_parada.Token));
+            // The token is taken here: a Dispose (and a new Comecar) before the loop starts must not
+            // hand it a disposed or newer source.
+            var ct = _parada.Token;
+            Task.Run(() => LacoAsync(ct));
         }
 
         private async Task LacoAsync(CancellationToken ct)
