@@ -257,9 +257,9 @@ public sealed class Abertura : IDisposable
         _carencia = null;
         Escuta?.Dispose();
         Escuta = null;
-        // The semaphore is disposed after the cycle is cancelled; a round still running when it is
-        // released would find it disposed.
-        _vez.Dispose();
+        // The gate is disposed only when no round holds it; a round still running ends on the
+        // cancelled cycle and releases it itself.
+        if (_vez.Wait(0)) _vez.Dispose();
         Sessao.Dispose();
     }
 }

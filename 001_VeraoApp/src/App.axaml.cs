@@ -14,6 +14,7 @@ namespace Verao.App;
 public class App : Application
 {
     Abertura? _abertura;
+    bool _preparando;
 
     public override void Initialize()
     {
@@ -83,11 +84,14 @@ public class App : Application
     // Por último, para quem entrou a conta do escritório encontrar o arquivo pronto (Nuvem D7).
     async Task AbrirAplicativoAsync(IClassicDesktopStyleApplicationLifetime desktop, JanelaEntrada entrada)
     {
-        // Both Concluiu and the automatic entry reach this method; once MainWindow is set, later
-        // calls do nothing.
+        // Both Concluiu and the automatic entry reach this method; while one is preparing the office,
+        // or once MainWindow is set, later calls do nothing.
         if (_abertura is null || desktop.MainWindow is not null) return; // já aberto: trocar de conta não abre de novo
+        if (_preparando) return;
+        _preparando = true;
 
-        await _abertura.PrepararEscritorioAsync();
+        try { await _abertura.PrepararEscritorioAsync(); }
+        finally { _preparando = false; }
         var modelo = new MainViewModel(_abertura.Repositorio, _abertura.Sessao, aoSair: () => Reiniciar(desktop));
         var janela = new MainWindow { DataContext = modelo };
 

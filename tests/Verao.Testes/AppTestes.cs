@@ -247,6 +247,31 @@ public class AppTestes(ServidorLocal servidor) : IClassFixture<ServidorLocal>
     }
 
     [Fact]
+    public async Task Projeto_novo_com_outro_painel_aberto_leva_a_trava_ao_projeto_novo()
+    {
+        var (dona, convidada) = await servidor.EscritorioComDuasContas();
+        var repo = new Repositorio(Ambiente.NovoEspelho());
+        var antigo = repo.CriarProjeto("Residência");
+        var projetos = new ProjetosViewModel(repo, null, dona);
+        using var daConvidada = new Tranca(convidada);
+        async Task<bool> Travado(Guid projeto, bool esperado)
+        {
+            for (var i = 0; i < 50; i++)
+            {
+                if ((await daConvidada.LerTodasAsync()).ContainsKey(("projeto", projeto)) == esperado) return true;
+                await Task.Delay(100);
+            }
+            return false;
+        }
+
+        projetos.Abrir(projetos.Projetos.Single());
+        Assert.True(await Travado(antigo, true));
+        projetos.NovoProjetoCommand.Execute(null);
+        Assert.True(await Travado(projetos.Edicao!.Id, true));
+        Assert.True(await Travado(antigo, false));
+    }
+
+    [Fact]
     public void Cronograma_mostra_o_mes_do_projeto_e_move_tarefa_solta()
     {
         var repo = new Repositorio(Ambiente.NovoEspelho());

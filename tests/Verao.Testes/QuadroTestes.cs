@@ -149,6 +149,13 @@ public class QuadroTestes
         var membro = Assert.Single(_repo.ListarMembros());
         Assert.Equal(("Bruno Costa", "BC"), (membro.Nome, membro.Iniciais));
         Assert.Equal(membro.Id, _repo.ObterTarefa(tarefa)!.MembroId);
+
+        // O nome de quem já é da equipe, digitado sem sair do campo, vale ao fechar a ficha.
+        quadro.Carregar();
+        quadro.AbrirTarefa(quadro.Colunas[0].Tarefas.Single(c => c.Id == livre));
+        quadro.Edicao!.TextoResponsavel = "bruno costa";
+        quadro.FecharPainel();
+        Assert.Equal(membro.Id, _repo.ObterTarefa(livre)!.MembroId);
     }
 
     [Fact]

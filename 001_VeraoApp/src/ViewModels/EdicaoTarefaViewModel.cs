@@ -35,7 +35,7 @@ public partial class EdicaoTarefaViewModel : ViewModelBase
         _silencioso = true;
     }
 
-    /// <summary>Confirma os campos em texto, como faz Encerrar.</summary>
+    /// <summary>Confirma os campos em texto (o responsável digitado também), como faz Encerrar.</summary>
     public void ConfirmarTudo()
     {
         // While silent, this does nothing, both during construction and after Encerrar.
@@ -43,6 +43,7 @@ public partial class EdicaoTarefaViewModel : ViewModelBase
             return;
         ConfirmarTitulo();
         ConfirmarDescricao();
+        ConfirmarResponsavel();
         ConfirmarDuracao();
         foreach (var item in Checklist)
             item.ConfirmarTexto();

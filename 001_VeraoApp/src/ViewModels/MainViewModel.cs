@@ -58,6 +58,8 @@ public partial class MainViewModel : ViewModelBase
         // Ends the session, if any, before the callback runs, so the callback sees it already
         // closed.
         _sessao?.Sair();
+        // The shell is replaced after this; its clock would keep it alive, reading the mirror.
+        _revoadaRelogio.Stop();
         _aoSair?.Invoke();
     }
 
@@ -179,7 +181,7 @@ public partial class MainViewModel : ViewModelBase
 
         // Com sessão aberta, a aba de configurações existe.
         if (sessao is not null)
-            Sections.Add(new NavSection { Title = "Configurações", Conteudo = new ConfiguracoesViewModel(sessao, aoSair) });
+            Sections.Add(new NavSection { Title = "Configurações", Conteudo = new ConfiguracoesViewModel(sessao, Sair) });
 
         _contatos = contatos;
         // First throws if no "Tarefas" section exists; the board is always added above, so the app

@@ -166,6 +166,8 @@ public partial class ProjetosViewModel : ViewModelBase
     [RelayCommand]
     private void NovoProjeto()
     {
+        // The panel open before is closed first, as when a card is opened.
+        Edicao?.Encerrar();
         var id = _repo.CriarProjeto("Novo projeto", "", "");
         // The grid reloads before the panel opens so the new card is already there.
         Carregar();
@@ -174,6 +176,8 @@ public partial class ProjetosViewModel : ViewModelBase
         if (_repo.ObterProjeto(id) is { } projeto)
         {
             Edicao = new EdicaoProjetoViewModel(projeto, _repo, RecarregarMantendoPainel);
+            // The lock moves to the new project, as for an opened card.
+            _ = Trava.AbrirAsync(id);
         }
     }
 
@@ -182,9 +186,10 @@ public partial class ProjetosViewModel : ViewModelBase
     {
         // The previous panel is closed before another opens, so only one is live.
         Edicao?.Encerrar();
-        // A card whose project is gone only refreshes the grid.
+        // A card whose project is gone closes the panel that was open and refreshes the grid.
         if (_repo.ObterProjeto(cartao.Id) is not { } projeto)
         {
+            FecharPainel();
             Carregar();
             return;
         }
@@ -224,6 +229,7 @@ public partial class ProjetosViewModel : ViewModelBase
         {
             Edicao.Encerrar();
             Edicao = null;
+            _ = Trava.FecharAsync();
         }
         // Deleted after the panel is closed, so the panel never holds a removed project.
         _repo.ExcluirProjeto(projetoId);

@@ -153,6 +153,7 @@ public partial class TarefasViewModel : ViewModelBase
         {
             aberta.Encerrar();
             Edicao = null;
+            Trava.FecharAsync();
         }
         foreach (var id in ids)
             _repo.ExcluirTarefa(id);
@@ -170,8 +171,9 @@ public partial class TarefasViewModel : ViewModelBase
         // open.
         Edicao?.Encerrar();
         var tarefa = _repo.ObterTarefa(cartao.Id);
-        // If the task was removed elsewhere, the board is refreshed and no panel opens.
-        if (tarefa == null) { Carregar(); return; }
+        // If the task was removed elsewhere, the panel that was open closes, the board is refreshed
+        // and no panel opens.
+        if (tarefa == null) { FecharPainel(); Carregar(); return; }
 
         Edicao = new EdicaoTarefaViewModel(tarefa, _repo, RecarregarMantendoPainel, Trava);
         // The lock is requested only after the panel exists. Its task is not awaited, so the panel
@@ -204,6 +206,7 @@ public partial class TarefasViewModel : ViewModelBase
         var id = ed.Id;
         ed.Encerrar();
         Edicao = null;
+        Trava.FecharAsync();
         _repo.ExcluirTarefa(id);
         Carregar();
     }
@@ -279,6 +282,7 @@ public partial class TarefasViewModel : ViewModelBase
         {
             Edicao.Encerrar();
             Edicao = null;
+            Trava.FecharAsync();
         }
         _repo.ExcluirTarefa(tarefa.Id);
         Carregar();
